@@ -28,7 +28,7 @@ namespace SOLNOTEC.Devices
         // Strategies the board animates a push with (empty string = board's default).
         public static readonly string[] Strategies = { string.Empty, "column", "reverse-column", "row", "diagonal", "top-left", "bottom-right" };
 
-        private static readonly string glyphs = " ABCDEFGHIJKLMNOPQRSTUVWXYZ{31}{32}{33}{34}{35}{36}{37}{38}{39}{40}{41}{62}!@#$()-+&=;:'\"%,./?°";
+        private static readonly string glyphs = " ABCDEFGHIJKLMNOPQRSTUVWXYZ1234567890!@#$()";
 
         public Action<string> onError, onApiKey;
         public Action onInvalidKey;
@@ -191,10 +191,10 @@ namespace SOLNOTEC.Devices
         string exchangeToken(string token)
         {
             onConsole?.Invoke("SOLNOTECVestaboard.exchangeToken");
-            // The token goes in the Authorization header of the enablement POST. The reply's
+            // The token goes in the X-Vestaboard-Local-Api-Enablement-Token header of the enablement POST. The reply's
             // apiKey is the new local key.
             string response = myHttp.sendString("/local-api/enablement", "POST",
-                null, new Dictionary<string, string> { { "Authorization", token } },
+                null, new Dictionary<string, string> { { "X-Vestaboard-Local-Api-Enablement-Token", token } },
                 "/");
             onConsole?.Invoke($"SOLNOTECVestaboard.exchangeToken - {myHttp.Status}");
             // An empty string means no key, the same as a reply without apiKey.
@@ -235,7 +235,7 @@ namespace SOLNOTEC.Devices
                 JToken t = JToken.Parse(response);
                 // The reply may be a bare array, or an object that wraps the array under either
                 // key.
-                if (t is JObject) t = t["/local-api/message"] ?? t["characters"];
+                if (t is JObject) t = t["message"] ?? t["characters"];
                 if (t is JArray) rows = t.ToObject<int[][]>();
             }
             catch (Exception e) { onConsole?.Invoke("SOLNOTECVestaboard.protectedReadRows - unexpected reply - " + e.Message); }
@@ -329,11 +329,11 @@ namespace SOLNOTEC.Devices
             if (code >= 0 && code < glyphs.Length) return glyphs[code].ToString();
             switch (code)
             {
-                case 44: return "◉"; case 46: return "◆"; case 47: return "&";
-                case 48: return "≡"; case 49: return "_"; case 50: return "~";
+                case 44: return "-"; case 46: return "+"; case 47: return "&";
+                case 48: return "="; case 49: return ";"; case 50: return ":";
                 case 52: return "‘"; case 53: return "“";
-                case 54: return "✳"; case 55: return "⚘"; case 56: return "✺";
-                case 59: return "|"; case 60: return "no version info!"; case 62: return note ? "♥" : "°";
+                case 54: return "%"; case 55: return ","; case 56: return ".";
+                case 59: return "/"; case 60: return "?"; case 62: return note ? "♥" : "°";
             }
             return $"<{code}>";
         }

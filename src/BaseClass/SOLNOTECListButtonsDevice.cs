@@ -1,0 +1,20 @@
+namespace SOLNOTEC.BaseClass
+{
+    // A device whose buttons form a list
+    public class SOLNOTECListButtonsDevice
+    {
+        public string Name { get; private set; }
+        public SOLNOTECDeviceSettings Settings { get; private set; }
+
+        public SOLNOTECListButtonsDevice(string name, SOLNOTECDeviceSettings settings = null)
+        {
+            Name = name;
+            Settings = settings ?? new SOLNOTECDeviceSettings();
+        }
+    }
+
+    public class SOLNOTECDeviceSettings
+    {
+        public string coverType = string.Empty;         // how the device's lists are shown
+    }
+}
