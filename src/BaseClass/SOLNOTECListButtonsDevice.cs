@@ -4,12 +4,11 @@ namespace SOLNOTEC.BaseClass
     public class SOLNOTECListButtonsDevice
     {
         public string Name { get; private set; }
-        public SOLNOTECDeviceSettings Settings { get; private set; }
+        public SOLNOTECDeviceSettings Settings { get; private set; } = new SOLNOTECDeviceSettings();
 
-        public SOLNOTECListButtonsDevice(string name, SOLNOTECDeviceSettings settings = null)
+        public SOLNOTECListButtonsDevice(string name)
         {
             Name = name;
-            Settings = settings ?? new SOLNOTECDeviceSettings();
         }
     }
 

@@ -47,7 +47,7 @@ namespace SOLNOTEC.Support
         public bool Link(string address, int timeout, string root)
         {
             onConsole?.Invoke($"SOLNOTECHttp.Link(\"{address}\", {timeout}, \"{root}\")");
-            Dispose();
+            myClient?.Dispose(); myClient = null;
             if (!Uri.TryCreate(address, UriKind.Absolute, out myAddress)) return false;
             myRoot = root;
             myClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = myRedirects }) { Timeout = TimeSpan.FromSeconds(timeout) };
