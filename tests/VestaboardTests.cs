@@ -36,12 +36,19 @@ public class VestaboardTests : IDisposable
         return port;
     }
 
+    // A board stand-in on port, stopped after the test
+    Board started(int port, bool note = false)
+    {
+        Board board = new Board(port, key, token, note);
+        myBoards.Add(board);
+        return board;
+    }
+
     // A board stand-in on a free port, and the client linked to it with the key
     Board linked(bool note = false)
     {
         int port = freePort();
-        Board board = new Board(port, key, token, note);
-        myBoards.Add(board);
+        Board board = started(port, note);
         Assert.True(myClient.Link("127.0.0.1", port, key));
         return board;
     }
@@ -50,7 +57,7 @@ public class VestaboardTests : IDisposable
     public void LinkWithKey()
     {
         int port = freePort();
-        myBoards.Add(new Board(port, key, token, false));
+        started(port);
         Assert.True(myClient.Link($"http://127.0.0.1:{port}/", port, key));
         Assert.True(myClient.isLinked);
         Assert.Equal("127.0.0.1", myClient.Host);
@@ -63,7 +70,7 @@ public class VestaboardTests : IDisposable
     public void LinkWithToken()
     {
         int port = freePort();
-        myBoards.Add(new Board(port, key, token, false));
+        started(port);
         string issued = null;
         myClient.onApiKey = k => issued = k;
         Assert.True(myClient.Link("127.0.0.1", port, token));
@@ -86,7 +93,7 @@ public class VestaboardTests : IDisposable
         Assert.StartsWith($"SOLNOTEC Vestaboard - 127.0.0.1:{port} is not answering (", Assert.Single(myErrors));
         Assert.False(myClient.isLinked);
 
-        myBoards.Add(new Board(port, key, token, false));
+        started(port);
         bool invalid = false;
         myClient.onInvalidKey = () => invalid = true;
         myErrors.Clear();
