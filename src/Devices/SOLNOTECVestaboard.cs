@@ -91,16 +91,16 @@ namespace SOLNOTEC.Devices
             string err = null;
             string generatedKey = null;
             bool invalidKey = false;
-            bool ouch = false;
+            bool linked = false;
             lock (cLock)
             {
-                try { ouch = protectedLink(host, port, keyOrToken, ref err, ref generatedKey, ref invalidKey); }
+                try { linked = protectedLink(host, port, keyOrToken, ref err, ref generatedKey, ref invalidKey); }
                 catch (Exception e) { onException?.Invoke("SOLNOTECVestaboard.Link", e); }
             }
             if (err != null) onError?.Invoke(err);
             if (generatedKey != null) onApiKey?.Invoke(generatedKey);
             if (invalidKey) onInvalidKey?.Invoke();
-            return ouch;
+            return linked;
         }
 
         bool protectedLink(string host, int port, string keyOrToken, ref string err, ref string generatedKey, ref bool invalidKey)
@@ -254,7 +254,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"SOLNOTECVestaboard.Write - strategy: {strategy} stepMs: {stepMs} stepSize: {stepSize}");
             string err = null;
-            bool ouch = false;
+            bool written = false;
             lock (cLock)
             {
                 try
@@ -266,24 +266,24 @@ namespace SOLNOTEC.Devices
                     if (string.IsNullOrEmpty(strategy)) body = JsonConvert.SerializeObject(board);     // simple form
                     else
                     {
-                        Dictionary<string, object> x = new Dictionary<string, object> { { "characters", board }, { "strategy", strategy } };
+                        Dictionary<string, object> message = new Dictionary<string, object> { { "characters", board }, { "strategy", strategy } };
                         // The step settings are sent only when positive. Otherwise they are left
                         // out of the body.
-                        if (stepMs > 0) x["step_interval_ms"] = stepMs;
-                        if (stepSize > 0) x["step_size"] = stepSize;
-                        body = JsonConvert.SerializeObject(x);
+                        if (stepMs > 0) message["step_interval_ms"] = stepMs;
+                        if (stepSize > 0) message["step_size"] = stepSize;
+                        body = JsonConvert.SerializeObject(message);
                     }
                     string response = myHttp.postString("/local-api/message", body, null, "/");
                     onConsole?.Invoke($"SOLNOTECVestaboard.Write - reply: {(myHttp.Answered ? myHttp.Status.ToString() : myHttp.NoAnswerReason)} - {response}");
-                    ouch = myHttp.Succeeded;
+                    written = myHttp.Succeeded;
                     // Any answer, even a failure status, keeps isLinked true.
                     isLinked = myHttp.Answered;
-                    if (!ouch) err = myHttp.Answered ? $"SOLNOTEC Vestaboard - write failed ({myHttp.Status})" : failureMessage();
+                    if (!written) err = myHttp.Answered ? $"SOLNOTEC Vestaboard - write failed ({myHttp.Status})" : failureMessage();
                 }
                 catch (Exception e) { onException?.Invoke("SOLNOTECVestaboard.Write", e); }
             }
             if (err != null) onError?.Invoke(err);
-            return ouch;
+            return written;
         }
 
         // convenience : show text (lines centred, {n}/{nn} literals - see Layout)
