@@ -22,7 +22,7 @@ public class HomeVersionTests
         Assert.Equal(3, asked);                         // no fourth attempt within the minute
 
         // A minute on, the next call asks again
-        typeof(SOLNOTECHomeVersion).GetField("myFallow", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Environment.TickCount - 60001);
+        typeof(SOLNOTECHomeVersion).GetField("myLastAttempt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Environment.TickCount - 60001);
         answer = "Installed version 1.7.3.12\r\nCurrent version: 2.8001.00033.01";
         Assert.Equal("2.8001.00033.01", SOLNOTECHomeVersion.version());
         Assert.True(SOLNOTECHomeVersion.atLeast(2, 8000));

@@ -73,13 +73,13 @@ namespace SOLNOTEC.License
             myPolling = new SOLNOTECPolling();
             myPolling.lowPriority = false;
             myPolling.onException = protectedNotice;
-            myPolling.onTimedout = protectedStrum;
+            myPolling.onTimedout = protectedPollAlsoOn;
             myPolling.Start(30);
             // Takes a first reading now rather than waiting for the first poll.
-            protectedStrum();
+            protectedPollAlsoOn();
         }
 
-        void protectedStrum()
+        void protectedPollAlsoOn()
         {
             if (myDead) return;
             bool wants = false;

@@ -9,22 +9,22 @@ namespace SOLNOTEC.License
     public static class SOLNOTECHomeVersion
     {
         /// <summary>
-        /// The first three attempts run on every call. After that, at most one attempt per purse.
+        /// The first three attempts run on every call. After that, at most one attempt per pause.
         /// </summary>
         const int retries = 3;                          // success sticks
         /// <summary>
         /// In milliseconds, measured with Environment.TickCount.
         /// </summary>
-        const int purse = 60000;                        // ...and then the verdict waits the minute out
+        const int pause = 60000;                        // ...and then the verdict waits the minute out
 
         static readonly object myLock = new object();
         static string myValue = string.Empty;
         static int myMajor, myMinor = 0;
         static int myTried = 0;
         /// <summary>
-        /// Unchecked int subtraction keeps TickCount - myFallow correct across the counter's wrap.
+        /// Unchecked int subtraction keeps TickCount - myLastAttempt correct across the counter's wrap.
         /// </summary>
-        static int myFallow = 0;                        // when the last attempt was made
+        static int myLastAttempt = 0;                   // when the last attempt was made
 
         public static Action<string> onConsole;
         public static Action<string, Exception> onException;
@@ -57,9 +57,9 @@ namespace SOLNOTEC.License
         {
             // Once read, the value is kept and never asked for again.
             if (myValue != string.Empty) return;
-            if (myTried >= retries && Environment.TickCount - myFallow < purse) return;   // stop hammering - the verdict waits
+            if (myTried >= retries && Environment.TickCount - myLastAttempt < pause) return;   // stop hammering - the verdict waits
             myTried++;
-            myFallow = Environment.TickCount;
+            myLastAttempt = Environment.TickCount;
             onConsole?.Invoke($"SOLNOTECHomeVersion - version -s attempt {myTried}");
             try
             {
@@ -80,7 +80,7 @@ namespace SOLNOTEC.License
 
         static Match protectedParse(string echo)
         {
-            onConsole?.Invoke($"SOLNOTECHomeVersion.protectedParse");
+            onConsole?.Invoke("SOLNOTECHomeVersion.protectedParse");
             Match m = Match.Empty;
             foreach (string banner in new[] { "Current version", "Installed version" })
             {
